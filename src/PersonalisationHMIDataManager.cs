@@ -7,35 +7,16 @@ using System.Reflection;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using ArchitectureLayer.Architecture;
-using DeviceServices.Common.Drive.Modeler;
-using DeviceServices.Common.Drive.Modeler.Conventions;
-using DeviceServices.Common.Drive.Modeler.Interpreter;
-using DeviceServices.Common.Drive.Modeler.DataModel;
-using DeviceServices.Common.Drive.Modeler.DataModel.Items;
-using ProtocolsManager.Protocol.Logical.Services;
-using DeviceServices.Common.Drive.DeviceProtocols;
-using GUILibraryInterfaces.Presentation;
-using SystemDevice;
 using System.Text.RegularExpressions;
-using DeviceServices.Common.Drive.Modeler.DataModel.Interfaces;
-using ATV71_Functions.Valorizations.Attributes;
-using SystemManager;
-using SystemManager.Launch;
-using SystemManager.Navigator;
-using SystemManager.Navigator.ViewModel;
-using ATV71_Interpreter;
 using ParametersManager.Architecture;
 using ParametersManager.Valorizations.Model;
-using ParametersManager.Valorizations.Modeling;
 using ParametersManager.Valorizations.Parameters;
 using ParameterValue = System.String;
 using System.Globalization;
 using ParametersManager.Valorizations.Configurations;
-using ParametersManager.Valorizations.InternalsEmbedded;
 using ParametersManager.Valorizations.Groups;
 using ParametersManager.Valorizations.Attributes;
 using Drive.Helpers;
-using ParametersManager.Framework.Interfaces;
 using Ps2ParametersManager;
 
 namespace ATV71Personalisation
@@ -506,6 +487,7 @@ namespace ATV71Personalisation
                         if (!ListOfPersonalizedParam.Contains(rootHMINode.ParamStatusPty))
                         {
                             ListOfPersonalizedParam.Add(rootHMINode.ParamStatusPty);
+                            rootHMINode.ParamStatusPty.UpdateParameterMenuPositionOnAdd(ListOfPersonalizedParam.Count - 1);
                             ParameterPersonalizationDetails personalisedParam = PersonalizedParamDico[Naddress.ToString()];
                             ushort divider = personalisedParam.Divider;
                             ushort multiplier = personalisedParam.Multiplier;
@@ -612,6 +594,7 @@ namespace ATV71Personalisation
         public HMINode FieldGroupNode(IGroup NodeGrp, HMINode Parent)
         {
             HMINode retval = new HMINode(NodeGrp.Id);
+            retval.ParamStatusPty.Group = NodeGrp;
             if (Parent != null)
             {
                 Parent.Nodes.Add(retval);
@@ -1226,8 +1209,8 @@ namespace ATV71Personalisation
                         double offsetValue = item.Value.Offset;
                         string displayedOffsetvalue = offsetValue.ToString(CultureInfo.InvariantCulture);
                         string transferDisplayOffsetToReal = TransferDisplayOffsetToReal(displayedOffsetvalue).ToString();
-                        short offset = 0;
-                        if (short.TryParse(transferDisplayOffsetToReal, out offset))
+                        ushort offset = 0;
+                        if (ushort.TryParse(transferDisplayOffsetToReal, out offset))
                         {
                             item.Value.OffsetRawValue = offset;
                         }
@@ -1321,7 +1304,7 @@ namespace ATV71Personalisation
             }
             else
             {
-                newValue = (65536) - (value * 100);
+                newValue = (65536) + (value * 100);
             }
 
             return newValue;
