@@ -318,6 +318,7 @@ namespace ATV71Personalisation
         public HMINode Build()
         {
             m_SharedList.Clear();
+            menuList.Clear();
             // Get the group containing the information about the Menu structure.
             IGroup grpHMIMenu = ParameterTool.GetGroup("HmiMenu_Configuration", kernel);
             // In this group contained the diagnostic menu. We don't want to show it by this way.
@@ -341,7 +342,8 @@ namespace ATV71Personalisation
                 HMINode LACNode = m_RootVisibilityNode.FindHMI("LAC");
                 LACNode.Text = string.Empty;
                 // Delete Parent node in case it has only one child who is LAC
-                LACNode.Parent.Remove();
+                if (LACNode.Parent.Nodes.Count == 1)
+                    LACNode.Parent.Remove();
                 LACNode.Remove();
 
                 // Remove the ALGR password from the list since it is not usefull for Customer to show it and there is no way to not show it.

@@ -29,6 +29,11 @@ namespace Personalisation.Tests
             Assert.True(root.FindHMI("ITH").ParamStatusPty.IsHidden());
             Assert.False(root.FindHMI("HSP").ParamStatusPty.IsHidden());
             Assert.Equal("HMI_Diagnostics", ParameterTool.GetGroup("HmiMenu_Configuration", kernel).GetSubgroups().Last().Id);
+
+            // A menu that holds another entry beside LAC stays, without LAC.
+            ParameterTool.GetGroup("V3_AccessLevel", kernel).AddParameter(ParameterTool.GetConfiguration("RAM", kernel).GetParameter("LSP"), "LSP");
+            root = manager.Build();
+            Assert.Equal(new[] { "LSP" }, root.FindHMI("V3_AccessLevel").Nodes.Cast<HMINode>().Select(n => n.ParamStatusPty.GetIdentName()));
         }
     }
 }
