@@ -242,12 +242,12 @@ namespace ATV71Personalisation
         {
             // Takes object, so status must be a NodeStatus or the cast throws
             // InvalidCastException.
-            NodeStatus NodeStatus = (NodeStatus)status;
+            NodeStatus nodeStatus = (NodeStatus)status;
 
-            bool bHide = NodeStatus.IsHidden;
-            bool bRecursive = NodeStatus.IsRecursive;
+            bool bHide = nodeStatus.IsHidden;
+            bool bRecursive = nodeStatus.IsRecursive;
 
-            NodeStatus.node.ChangeStatusParamNode(bHide, bRecursive);
+            nodeStatus.node.ChangeStatusParamNode(bHide, bRecursive);
         }
         #endregion
 

@@ -20,7 +20,7 @@ namespace ATV71Personalisation
         /// <summary>
         /// Indexed 0 to 2 by GetGroupTVMenuMyMenu.
         /// </summary>
-        private static List<string> myMenyGroupList = new List<string>(new string[] {"ParametersListDataSources.TVMenu.0MyMenu",
+        private static List<string> myMenuGroupList = new List<string>(new string[] {"ParametersListDataSources.TVMenu.0MyMenu",
             "ParametersListDataSources.TVMenu.1MyMenu",
             "ParametersListDataSources.TVMenu.2MyMenu"});
 
@@ -69,7 +69,7 @@ namespace ATV71Personalisation
         /// </summary>
         public static string GetGroupTVMenuMyMenu(int i)
         {
-            return myMenyGroupList[i] as string;
+            return myMenuGroupList[i] as string;
         }
 
         public static string GetConfigurationRAM()

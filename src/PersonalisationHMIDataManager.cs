@@ -35,7 +35,7 @@ namespace ATV71Personalisation
         private List<HMIData> m_0MyMenuList;
         private List<HMIData> m_1MyMenuList;
         private List<HMIData> m_2MyMenuList;
-        private Dictionary<string, List<HMIData>> myMenyDico;
+        private Dictionary<string, List<HMIData>> myMenuDico;
         private Dictionary<string, string> myMenuGroupConf;
 
         private List<HMINode> m_SharedList;
@@ -59,7 +59,7 @@ namespace ATV71Personalisation
         private IConfiguration personalisedConfiguration2;
         private List<IConfiguration> personalisedConfList;
         private PCDState m_PcdState;
-        private int unitfgValueForDefaultUnit;
+        private int unitCfgValueForDefaultUnit;
 
         private const string _DEVICEPM_MODEL_ID = "DeviceParameters";
         const string ParamAddress = "CustomParam.ADL";
@@ -111,23 +111,23 @@ namespace ATV71Personalisation
 
         public readonly List<string> standardUnits = new List<string>() { "", "%", "mA", "A", "mOhm", "Ohm", "V", "W", "kW", "kWh", "Hz", "kHz", "bar", "mbar", "rpm", "krpm", "mm", "m", "m3", "ms", "m/s", "m3/s", "s", "min", "h", "Nm", "kg", "unit" };
         public readonly List<string> keyCharacters = new List<string>() { " ", ".", ",", ":", ";", "!", "?", "%", "/", "=", "+", "-", "_", "(", ")", "#", "\"", "&" };
-        private int unitfgValueUnitCustomized = (1 << 6);
-        private int unitfgValueUnitInStandrdUnitList = (1 << 7);
-        private int unitfgValueBitMapUnits = (3 << 6);
+        private int unitCfgValueUnitCustomized = (1 << 6);
+        private int unitCfgValueUnitInStandardUnitList = (1 << 7);
+        private int unitCfgValueBitMapUnits = (3 << 6);
         private string parentNode = string.Empty;
 
         #region Constructor
 
         public PersonalisationHMIDataManager(IKernel kernel)
         {
-            myMenyDico = new Dictionary<string, List<HMIData>>();
+            myMenuDico = new Dictionary<string, List<HMIData>>();
             myMenuGroupConf = new Dictionary<string, string>();
             m_0MyMenuList = new List<HMIData>();
             m_1MyMenuList = new List<HMIData>();
             m_2MyMenuList = new List<HMIData>();
-            myMenyDico.Add("HMI_Conf0", m_0MyMenuList);
-            myMenyDico.Add("HMI_Conf1", m_1MyMenuList);
-            myMenyDico.Add("HMI_Conf2", m_2MyMenuList);
+            myMenuDico.Add("HMI_Conf0", m_0MyMenuList);
+            myMenuDico.Add("HMI_Conf1", m_1MyMenuList);
+            myMenuDico.Add("HMI_Conf2", m_2MyMenuList);
             myMenuGroupConf.Add("HMI_Conf0", "UmasDisplay.Conf0");
             myMenuGroupConf.Add("HMI_Conf1", "UmasDisplay.Conf1");
             myMenuGroupConf.Add("HMI_Conf2", "UmasDisplay.Conf2");
@@ -208,14 +208,14 @@ namespace ATV71Personalisation
                     String unit = (personalisedConfiguration0.GetAttribute(CustomizedPrmUint + index)).AsString();
                     personalisedParam.CustomizedPrmUint = unit.Trim(new Char[] { '\0' });
 
-                    if (unitCfgValue == unitfgValueUnitCustomized) // 64
+                    if (unitCfgValue == unitCfgValueUnitCustomized) // 64
                     {
                         personalisedParam.CustomizedPrmUint = unit.Trim(new Char[] { '\0' });
                         personalisedParam.UnitType = UnitType.Customized;
                     }
-                    else if (unitCfgValue >= unitfgValueUnitInStandrdUnitList)
+                    else if (unitCfgValue >= unitCfgValueUnitInStandardUnitList)
                     {
-                        int valueInStdUnitListForUnit = unitCfgValue - unitfgValueUnitInStandrdUnitList;
+                        int valueInStdUnitListForUnit = unitCfgValue - unitCfgValueUnitInStandardUnitList;
                         if (valueInStdUnitListForUnit < standardUnits.Count)
                         {
                             string unitVal = standardUnits[valueInStdUnitListForUnit];
@@ -279,7 +279,7 @@ namespace ATV71Personalisation
         public void FieldParamListFromMyMenuList()
         {
             int iIndex = 0;
-            foreach (KeyValuePair<string, List<HMIData>> pair in myMenyDico)
+            foreach (KeyValuePair<string, List<HMIData>> pair in myMenuDico)
             {
                 IGroup grp = ParameterTool.GetGroup(PersonalisationCte.GetGroupTVMenuMyMenu(iIndex), kernel);
                 if (grp != null)
@@ -371,8 +371,8 @@ namespace ATV71Personalisation
             PCDState myPCDState = PCDState.None;
             if (pcdValAttribute != null)
             {
-                UInt16 foiValue = (UInt16)pcdValAttribute.AsObject();
-                myPCDState = (PCDState)foiValue;
+                UInt16 pcdValue = (UInt16)pcdValAttribute.AsObject();
+                myPCDState = (PCDState)pcdValue;
                 pcdValAttribute.ValueChanged -= new IAttributeValueChangedHandler(pcdValAttribute_ValueChanged);
                 pcdValAttribute.ValueChanged += new IAttributeValueChangedHandler(pcdValAttribute_ValueChanged);
             }
@@ -412,17 +412,17 @@ namespace ATV71Personalisation
             IGroup grpHMIMyMenu = ParameterTool.GetGroup("HMI_UserMenuGroup", kernel);
             List<HMINode> rootNodeMyMenus = new List<HMINode>();
 
-            foreach (IGroup orginalRootNode in grpHMIMyMenu.GetSubgroups())
+            foreach (IGroup originalRootNode in grpHMIMyMenu.GetSubgroups())
             {
-                if (orginalRootNode != null)
+                if (originalRootNode != null)
                 {
                     if (m_RootParameters != null)
                     {
                         m_RootParameters = null;
                     }
 
-                    m_RootParameters = FieldGroupNode(orginalRootNode, null);
-                    m_RootParameters.ParamStatusPty.ParentName = orginalRootNode.Id;
+                    m_RootParameters = FieldGroupNode(originalRootNode, null);
+                    m_RootParameters.ParamStatusPty.ParentName = originalRootNode.Id;
                     rootNodeMyMenus.Add(m_RootParameters);
                 }
             }
@@ -447,7 +447,7 @@ namespace ATV71Personalisation
                         {
                             HMIData par = Node.ParamStatusPty;
                             par.AddInMyMenu(menuIndex++);
-                            myMenyDico[Node.ParamStatusPty.ParentName].Add(par);
+                            myMenuDico[Node.ParamStatusPty.ParentName].Add(par);
                         }
                         else
                         {
@@ -691,7 +691,7 @@ namespace ATV71Personalisation
 
         public bool SwapMyMenuElement(int iSwapPos1, int iSwapPos2, string parentGrid)
         {
-            if (IsValidPos(iSwapPos1, myMenyDico[parentGrid].Count) && IsValidPos(iSwapPos2, myMenyDico[parentGrid].Count))
+            if (IsValidPos(iSwapPos1, myMenuDico[parentGrid].Count) && IsValidPos(iSwapPos2, myMenuDico[parentGrid].Count))
             {
                 HMIData myMenuItem1 = null;
                 HMIData myMenuItem2 = null;
@@ -702,10 +702,10 @@ namespace ATV71Personalisation
                     {
                         myMenuItem1.AddInMyMenu(iSwapPos2);
                         myMenuItem2.AddInMyMenu(iSwapPos1);
-                        myMenyDico[parentGrid].RemoveAt(iSwapPos2);
-                        myMenyDico[parentGrid].Insert(iSwapPos2, myMenuItem1);
-                        myMenyDico[parentGrid].RemoveAt(iSwapPos1);
-                        myMenyDico[parentGrid].Insert(iSwapPos1, myMenuItem2);
+                        myMenuDico[parentGrid].RemoveAt(iSwapPos2);
+                        myMenuDico[parentGrid].Insert(iSwapPos2, myMenuItem1);
+                        myMenuDico[parentGrid].RemoveAt(iSwapPos1);
+                        myMenuDico[parentGrid].Insert(iSwapPos1, myMenuItem2);
                         return true;
                     }
                 }
@@ -717,7 +717,7 @@ namespace ATV71Personalisation
         public bool Add(HMIData Param, int iMyMenuPos)
         {
             string paramName = Param.ParentName;
-            List<HMIData> paramList = myMenyDico[paramName];
+            List<HMIData> paramList = myMenuDico[paramName];
             if ((!Param.IsMenuItem) && (!paramList.Contains(Param)) && (paramList.Count < PersonalisationCte.GetMyMenuEntryMax()))
             {
                 Param.AddInMyMenu(iMyMenuPos);
@@ -776,7 +776,7 @@ namespace ATV71Personalisation
                 if ((myMenuItem = GetMyMenuParam(Ident, parentTag)) != null)
                 {
                     myMenuItem.RemoveFromMyMenu();
-                    myMenyDico[parentTag].Remove(myMenuItem);
+                    myMenuDico[parentTag].Remove(myMenuItem);
                 }
             }
 
@@ -817,7 +817,7 @@ namespace ATV71Personalisation
         private void UpdateMyMenuPositions(string parentName)
         {
             int position = 0;
-            foreach (HMIData st in myMenyDico[parentName])
+            foreach (HMIData st in myMenuDico[parentName])
             {
                 st.AddInMyMenu(position++);
             }
@@ -833,7 +833,7 @@ namespace ATV71Personalisation
         }
         private void ClearMyMenuList()
         {
-            foreach (KeyValuePair<string, List<HMIData>> pair in myMenyDico)
+            foreach (KeyValuePair<string, List<HMIData>> pair in myMenuDico)
             {
                 for (int i = 0; i < pair.Value.Count; i++)
                 {
@@ -846,7 +846,7 @@ namespace ATV71Personalisation
 
         private void Remove(HMIData MyMenuItem, string parentTag)
         {
-            foreach (KeyValuePair<string, List<HMIData>> pair in myMenyDico)
+            foreach (KeyValuePair<string, List<HMIData>> pair in myMenuDico)
             {
                 if (pair.Value.Contains(MyMenuItem))
                 {
@@ -866,12 +866,12 @@ namespace ATV71Personalisation
 
         public List<HMIData> GetMyMenuList(string parentName)
         {
-            return myMenyDico[parentName];          
+            return myMenuDico[parentName];          
         }
 
         public Dictionary<string, List<HMIData>> GetMyMenuList()
         {
-            return myMenyDico;
+            return myMenuDico;
         }
 
         public List<HMIData> GetPersonalizedParametersList()
@@ -881,11 +881,11 @@ namespace ATV71Personalisation
 
         public void RemoveAll()
         {
-            foreach (KeyValuePair<string, List<HMIData>> pair in myMenyDico)
+            foreach (KeyValuePair<string, List<HMIData>> pair in myMenuDico)
             {
-                foreach (HMIData myMenItem in pair.Value)
+                foreach (HMIData myMenuItem in pair.Value)
                 {
-                    myMenItem.RemoveFromMyMenu();
+                    myMenuItem.RemoveFromMyMenu();
                 }
                 pair.Value.Clear();
             }
@@ -1095,7 +1095,7 @@ namespace ATV71Personalisation
 
         internal bool IsMyMenuListFull(string parentName)
         {
-            return myMenyDico[parentName].Count >= PersonalisationCte.GetMyMenuEntryMax();
+            return myMenuDico[parentName].Count >= PersonalisationCte.GetMyMenuEntryMax();
         }
 
         internal bool IsPersonalizedParamListFull()
@@ -1121,7 +1121,7 @@ namespace ATV71Personalisation
         {
             int personalizedParametersCounter = 0;
 
-            byte unitfgValueForDefaultUnit = (byte)unitfgValueUnitCustomized;
+            byte unitCfgValueForDefaultUnit = (byte)unitCfgValueUnitCustomized;
             for (int index = 0; index < NumberOfParametersThatCanBePersonalized; index++)
             {
                 personalisedConfiguration0.GetAttribute(ParamAddress + index).ChangeFrom(this, 0);
@@ -1131,8 +1131,8 @@ namespace ATV71Personalisation
                 personalisedConfiguration0.GetAttribute(Multiplier + index).ChangeFrom(this, 1);
                 personalisedConfiguration0.GetAttribute(Offset + index).ChangeFrom(this, 0);
 
-                unitfgValueForDefaultUnit = 0;
-                personalisedConfiguration0.GetAttribute(UnitCfg + index).ChangeFrom(this, (byte)unitfgValueForDefaultUnit);
+                unitCfgValueForDefaultUnit = 0;
+                personalisedConfiguration0.GetAttribute(UnitCfg + index).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
 
                 personalisedConfiguration1.GetAttribute(ParamAddress + index).ChangeFrom(this, 0);
                 personalisedConfiguration1.GetAttribute(CustomizedPrmLabel + index).ChangeFrom(this, string.Empty);
@@ -1141,8 +1141,8 @@ namespace ATV71Personalisation
                 personalisedConfiguration1.GetAttribute(Multiplier + index).ChangeFrom(this, 1);
                 personalisedConfiguration1.GetAttribute(Offset + index).ChangeFrom(this, 0);
 
-                unitfgValueForDefaultUnit = 0;
-                personalisedConfiguration1.GetAttribute(UnitCfg + index).ChangeFrom(this, (byte)unitfgValueForDefaultUnit);
+                unitCfgValueForDefaultUnit = 0;
+                personalisedConfiguration1.GetAttribute(UnitCfg + index).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
 
                 personalisedConfiguration2.GetAttribute(ParamAddress + index).ChangeFrom(this, 0);
                 personalisedConfiguration2.GetAttribute(CustomizedPrmLabel + index).ChangeFrom(this, string.Empty);
@@ -1151,8 +1151,8 @@ namespace ATV71Personalisation
                 personalisedConfiguration2.GetAttribute(Multiplier + index).ChangeFrom(this, 1);
                 personalisedConfiguration2.GetAttribute(Offset + index).ChangeFrom(this, 0);
 
-                unitfgValueForDefaultUnit = 0;
-                personalisedConfiguration2.GetAttribute(UnitCfg + index).ChangeFrom(this, (byte)unitfgValueForDefaultUnit);
+                unitCfgValueForDefaultUnit = 0;
+                personalisedConfiguration2.GetAttribute(UnitCfg + index).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
             }
 
             foreach (var item in PersonalizedParamDico)
@@ -1222,27 +1222,27 @@ namespace ATV71Personalisation
                     personalisedConfiguration1.GetAttribute(Offset + personalizedParametersCounter).ChangeFrom(this, item.Value.OffsetRawValue);
                     personalisedConfiguration2.GetAttribute(Offset + personalizedParametersCounter).ChangeFrom(this, item.Value.OffsetRawValue);
 
-                    unitfgValueForDefaultUnit = (byte)unitfgValueUnitCustomized;
+                    unitCfgValueForDefaultUnit = (byte)unitCfgValueUnitCustomized;
                     if (standardUnits.Contains(unitCustomized))
                     {
-                        unitfgValueForDefaultUnit = (byte)unitfgValueUnitInStandrdUnitList;
+                        unitCfgValueForDefaultUnit = (byte)unitCfgValueUnitInStandardUnitList;
                         int valueForDefaultUnit = (1 << 7);
                         int indexDefaultUnit = standardUnits.IndexOf(unitCustomized);
-                        unitfgValueForDefaultUnit = (byte)(valueForDefaultUnit + indexDefaultUnit);
+                        unitCfgValueForDefaultUnit = (byte)(valueForDefaultUnit + indexDefaultUnit);
                     }
                     else if (unitCustomized == String.Empty)
                     {
-                        unitfgValueForDefaultUnit = (byte)unitfgValueUnitInStandrdUnitList;
+                        unitCfgValueForDefaultUnit = (byte)unitCfgValueUnitInStandardUnitList;
                     }
 
                     if (unitCustomized.Equals(unitLongValue))
                     {
-                        unitfgValueForDefaultUnit = 0;
+                        unitCfgValueForDefaultUnit = 0;
                     }
 
-                    personalisedConfiguration0.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, (byte)unitfgValueForDefaultUnit);
-                    personalisedConfiguration1.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, (byte)unitfgValueForDefaultUnit);
-                    personalisedConfiguration2.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, (byte)unitfgValueForDefaultUnit);
+                    personalisedConfiguration0.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
+                    personalisedConfiguration1.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
+                    personalisedConfiguration2.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
 
                     personalizedParametersCounter++;
                 }
@@ -1253,7 +1253,7 @@ namespace ATV71Personalisation
         {
             List<IConfiguration> list = personalisedConfList;
 
-            foreach (IConfiguration perCocnfig in list)
+            foreach (IConfiguration personalisedConfig in list)
             {
                 UInt16 paramAddress = 0;
                 string nullString = string.Empty;
@@ -1262,15 +1262,15 @@ namespace ATV71Personalisation
 
                 for (int index = 0; index < NumberOfParametersThatCanBePersonalized; index++)
                 {
-                    string value = perCocnfig.GetAttribute(ParamAddress + index).ToString();
+                    string value = personalisedConfig.GetAttribute(ParamAddress + index).ToString();
                     if (value == parameterAddress.ToString())
                     {
-                        perCocnfig.GetAttribute(ParamAddress + index).ChangeFrom(this, (UInt16)(paramAddress));
-                        perCocnfig.GetAttribute(CustomizedPrmLabel + index).ChangeFrom(this, nullString);
-                        perCocnfig.GetAttribute(CustomizedPrmUint + index).ChangeFrom(this, nullString);
-                        perCocnfig.GetAttribute(Divider + index).ChangeFrom(this, unitValue);
-                        perCocnfig.GetAttribute(Multiplier + index).ChangeFrom(this, unitValue);
-                        perCocnfig.GetAttribute(Offset + index).ChangeFrom(this, nullValue);
+                        personalisedConfig.GetAttribute(ParamAddress + index).ChangeFrom(this, (UInt16)(paramAddress));
+                        personalisedConfig.GetAttribute(CustomizedPrmLabel + index).ChangeFrom(this, nullString);
+                        personalisedConfig.GetAttribute(CustomizedPrmUint + index).ChangeFrom(this, nullString);
+                        personalisedConfig.GetAttribute(Divider + index).ChangeFrom(this, unitValue);
+                        personalisedConfig.GetAttribute(Multiplier + index).ChangeFrom(this, unitValue);
+                        personalisedConfig.GetAttribute(Offset + index).ChangeFrom(this, nullValue);
                     }
                 }
             }
@@ -1316,7 +1316,7 @@ namespace ATV71Personalisation
         { 
             List<IConfiguration> list = personalisedConfList;
             
-            foreach (IConfiguration perCocnfig in list)
+            foreach (IConfiguration personalisedConfig in list)
             {
                 UInt16 paramAddress = 0;
                 string nullString = string.Empty;
@@ -1325,12 +1325,12 @@ namespace ATV71Personalisation
 
                 for (int index = 0; index < NumberOfParametersThatCanBePersonalized; index++)
                 {
-                    perCocnfig.GetAttribute(ParamAddress + index).ChangeFrom(this, (UInt16)(paramAddress));
-                    perCocnfig.GetAttribute(CustomizedPrmLabel + index).ChangeFrom(this, nullString);
-                    perCocnfig.GetAttribute(CustomizedPrmUint + index).ChangeFrom(this, nullString);
-                    perCocnfig.GetAttribute(Divider + index).ChangeFrom(this, unitValue);
-                    perCocnfig.GetAttribute(Multiplier + index).ChangeFrom(this, unitValue);
-                    perCocnfig.GetAttribute(Offset + index).ChangeFrom(this, nullValue);
+                    personalisedConfig.GetAttribute(ParamAddress + index).ChangeFrom(this, (UInt16)(paramAddress));
+                    personalisedConfig.GetAttribute(CustomizedPrmLabel + index).ChangeFrom(this, nullString);
+                    personalisedConfig.GetAttribute(CustomizedPrmUint + index).ChangeFrom(this, nullString);
+                    personalisedConfig.GetAttribute(Divider + index).ChangeFrom(this, unitValue);
+                    personalisedConfig.GetAttribute(Multiplier + index).ChangeFrom(this, unitValue);
+                    personalisedConfig.GetAttribute(Offset + index).ChangeFrom(this, nullValue);
                 }
             }
         }
