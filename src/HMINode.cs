@@ -61,11 +61,10 @@ namespace ATV71Personalisation
         #region TreeNode overrides
         public override object Clone()
         {
-            HMINode clonedNode = null;
             // base.Clone builds the copy from this node's runtime type and clones the children, so
             // the cast holds; it knows nothing of the two fields below, so without these lines the
             // copy would keep the blank record from Init.
-            clonedNode = (HMINode)base.Clone();
+            HMINode clonedNode = (HMINode)base.Clone();
             clonedNode.m_ParamStatus = this.m_ParamStatus;
             clonedNode.m_bShared = this.m_bShared;
             return clonedNode;

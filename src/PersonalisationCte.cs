@@ -69,7 +69,7 @@ namespace ATV71Personalisation
         /// </summary>
         public static string GetGroupTVMenuMyMenu(int i)
         {
-            return myMenuGroupList[i] as string;
+            return myMenuGroupList[i];
         }
 
         public static string GetConfigurationRAM()

@@ -443,15 +443,11 @@ namespace ATV71Personalisation
                     {
                         HMINode Node = null;
                         attr = conf.GetAttribute("UserMenu.Item" + i);
-                        if ((Node = rootNodeMyMenus[index].FindHMI((int)(ushort)attr.AsObject())) != null)
+                        if ((Node = rootNodeMyMenus[index].FindHMI((ushort)attr.AsObject())) != null)
                         {
                             HMIData par = Node.ParamStatusPty;
                             par.AddInMyMenu(menuIndex++);
                             myMenuDico[Node.ParamStatusPty.ParentName].Add(par);
-                        }
-                        else
-                        {
-                            HMIData par = new HMIData();
                         }
                     }
                 }
@@ -496,7 +492,7 @@ namespace ATV71Personalisation
                             double offset = personalisedParam.Offset;
                             double paramCurrentValue = personalisedParam.ParameterCurrentValue;
 
-                            double valueResult = ((double)(paramCurrentValue * multiplier) / (divider) + offset);
+                            double valueResult = paramCurrentValue * multiplier / divider + offset;
                             personalisedParam.ParamResultValue = valueResult;
                         }
                     }
@@ -611,8 +607,6 @@ namespace ATV71Personalisation
             // If we are in a group used to show a group item in a menu
             if ((attrMenuCode = NodeGrp.GetAttribute(PersonalisationCte.GetAttributeGroupMenuIdent())) != null)
             {
-                string grpName = NodeGrp.Id;
-                string groupName = ((IAttribute)NodeGrp.GetAttribute("GroupName")).AsString();              
                 string menuCode = string.Empty;
                 IAttribute attrMenucodeName = attrMenuCode.GetProperty("MenuCode");
                 if (attrMenucodeName != null)
@@ -1132,7 +1126,7 @@ namespace ATV71Personalisation
                 personalisedConfiguration0.GetAttribute(Offset + index).ChangeFrom(this, 0);
 
                 unitCfgValueForDefaultUnit = 0;
-                personalisedConfiguration0.GetAttribute(UnitCfg + index).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
+                personalisedConfiguration0.GetAttribute(UnitCfg + index).ChangeFrom(this, unitCfgValueForDefaultUnit);
 
                 personalisedConfiguration1.GetAttribute(ParamAddress + index).ChangeFrom(this, 0);
                 personalisedConfiguration1.GetAttribute(CustomizedPrmLabel + index).ChangeFrom(this, string.Empty);
@@ -1142,7 +1136,7 @@ namespace ATV71Personalisation
                 personalisedConfiguration1.GetAttribute(Offset + index).ChangeFrom(this, 0);
 
                 unitCfgValueForDefaultUnit = 0;
-                personalisedConfiguration1.GetAttribute(UnitCfg + index).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
+                personalisedConfiguration1.GetAttribute(UnitCfg + index).ChangeFrom(this, unitCfgValueForDefaultUnit);
 
                 personalisedConfiguration2.GetAttribute(ParamAddress + index).ChangeFrom(this, 0);
                 personalisedConfiguration2.GetAttribute(CustomizedPrmLabel + index).ChangeFrom(this, string.Empty);
@@ -1152,7 +1146,7 @@ namespace ATV71Personalisation
                 personalisedConfiguration2.GetAttribute(Offset + index).ChangeFrom(this, 0);
 
                 unitCfgValueForDefaultUnit = 0;
-                personalisedConfiguration2.GetAttribute(UnitCfg + index).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
+                personalisedConfiguration2.GetAttribute(UnitCfg + index).ChangeFrom(this, unitCfgValueForDefaultUnit);
             }
 
             foreach (var item in PersonalizedParamDico)
@@ -1161,7 +1155,7 @@ namespace ATV71Personalisation
                     break;
                 if (item.Value != null && item.Value.IsValidated)
                 {
-                    ushort paramAddress = Convert.ToUInt16(item.Value.ParamAddress.ToString());
+                    ushort paramAddress = Convert.ToUInt16(item.Value.ParamAddress);
                     string labelShortValue = item.Value.CustomizedPrmLabel;
 
                     string unitCustomized =  item.Value.CustomizedPrmUint!=null ? item.Value.CustomizedPrmUint:"";
@@ -1226,9 +1220,8 @@ namespace ATV71Personalisation
                     if (standardUnits.Contains(unitCustomized))
                     {
                         unitCfgValueForDefaultUnit = (byte)unitCfgValueUnitInStandardUnitList;
-                        int valueForDefaultUnit = (1 << 7);
                         int indexDefaultUnit = standardUnits.IndexOf(unitCustomized);
-                        unitCfgValueForDefaultUnit = (byte)(valueForDefaultUnit + indexDefaultUnit);
+                        unitCfgValueForDefaultUnit = (byte)(unitCfgValueUnitInStandardUnitList + indexDefaultUnit);
                     }
                     else if (unitCustomized == String.Empty)
                     {
@@ -1240,9 +1233,9 @@ namespace ATV71Personalisation
                         unitCfgValueForDefaultUnit = 0;
                     }
 
-                    personalisedConfiguration0.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
-                    personalisedConfiguration1.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
-                    personalisedConfiguration2.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, (byte)unitCfgValueForDefaultUnit);
+                    personalisedConfiguration0.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, unitCfgValueForDefaultUnit);
+                    personalisedConfiguration1.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, unitCfgValueForDefaultUnit);
+                    personalisedConfiguration2.GetAttribute(UnitCfg + personalizedParametersCounter).ChangeFrom(this, unitCfgValueForDefaultUnit);
 
                     personalizedParametersCounter++;
                 }
@@ -1251,9 +1244,7 @@ namespace ATV71Personalisation
 
         internal void UpdatePersonalizedParameterOnRemove(int parameterAddress)
         {
-            List<IConfiguration> list = personalisedConfList;
-
-            foreach (IConfiguration personalisedConfig in list)
+            foreach (IConfiguration personalisedConfig in personalisedConfList)
             {
                 UInt16 paramAddress = 0;
                 string nullString = string.Empty;
@@ -1265,7 +1256,7 @@ namespace ATV71Personalisation
                     string value = personalisedConfig.GetAttribute(ParamAddress + index).ToString();
                     if (value == parameterAddress.ToString())
                     {
-                        personalisedConfig.GetAttribute(ParamAddress + index).ChangeFrom(this, (UInt16)(paramAddress));
+                        personalisedConfig.GetAttribute(ParamAddress + index).ChangeFrom(this, paramAddress);
                         personalisedConfig.GetAttribute(CustomizedPrmLabel + index).ChangeFrom(this, nullString);
                         personalisedConfig.GetAttribute(CustomizedPrmUint + index).ChangeFrom(this, nullString);
                         personalisedConfig.GetAttribute(Divider + index).ChangeFrom(this, unitValue);
@@ -1314,9 +1305,7 @@ namespace ATV71Personalisation
 
         internal void UpdatePersonalizedParametersOnRemoveAll()
         { 
-            List<IConfiguration> list = personalisedConfList;
-            
-            foreach (IConfiguration personalisedConfig in list)
+            foreach (IConfiguration personalisedConfig in personalisedConfList)
             {
                 UInt16 paramAddress = 0;
                 string nullString = string.Empty;
@@ -1325,7 +1314,7 @@ namespace ATV71Personalisation
 
                 for (int index = 0; index < NumberOfParametersThatCanBePersonalized; index++)
                 {
-                    personalisedConfig.GetAttribute(ParamAddress + index).ChangeFrom(this, (UInt16)(paramAddress));
+                    personalisedConfig.GetAttribute(ParamAddress + index).ChangeFrom(this, paramAddress);
                     personalisedConfig.GetAttribute(CustomizedPrmLabel + index).ChangeFrom(this, nullString);
                     personalisedConfig.GetAttribute(CustomizedPrmUint + index).ChangeFrom(this, nullString);
                     personalisedConfig.GetAttribute(Divider + index).ChangeFrom(this, unitValue);
